@@ -1,6 +1,9 @@
 using System;
 using System.Configuration;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using CalvaZo;
 using Maritz.MMS.Entities.Core;
 using Maritz.MMS.Entities.Participant;
@@ -200,6 +203,43 @@ namespace CalvaZo.Tests
             AssertStatus(ErrorFields.PAYMENT_POINTS_ERROR, this.pointsBank.RedeemPoints(Data(Redeem("A1001", "7006", "INV-6", 1000000))).status);
             AssertStatus(ErrorFields.INVALID_REQUEST, this.pointsBank.ReturnPoints(Data(Return("A1001", Guid.NewGuid().ToString(), 10))).status);
             Assert.Equal(5000m, this.Balance("A1001"));
+        }
+
+        [Fact]
+        public void ApiThatDoesNotAnswerInTime_IsATimeout()
+        {
+            // An API that takes the connection and never answers, in a domain whose settings point at it.
+            TcpListener silentApi = new TcpListener(IPAddress.Loopback, 0);
+            silentApi.Start();
+            string config = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".config");
+            File.WriteAllText(config, File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile)
+                .Replace(ConfigurationManager.AppSettings["BaseAddress"], "http://" + silentApi.LocalEndpoint + "/")
+                .Replace("\"" + ConfigurationManager.AppSettings["TimeOut"] + "\"", "\"500\""));
+            AppDomain host = AppDomain.CreateDomain("SilentApi", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config });
+            try
+            {
+                host.DoCallBack(CallEachJobInThisDomain);
+                Assert.All((string[])host.GetData("statuses"), status => Assert.Equal(ErrorFields.TIMEOUT.Split('|')[2], status));
+            }
+            finally
+            {
+                AppDomain.Unload(host);
+                silentApi.Stop();
+                File.Delete(config);
+            }
+        }
+
+        private static void CallEachJobInThisDomain()
+        {
+            IPointsBankImpl pointsBank = new CalvaZoPointBankService();
+            AppDomain.CurrentDomain.SetData("statuses", new[]
+            {
+                pointsBank.AccountInfo(Data(Account("A1001"))).status.StatusMessage,
+                pointsBank.Demographics(Data(Account("A1001"))).status.StatusMessage,
+                pointsBank.PointBalance(Data(Account("A1001"))).status.StatusMessage,
+                pointsBank.RedeemPoints(Data(Redeem("A1001", "7007", "INV-7", 10))).status.StatusMessage,
+                pointsBank.ReturnPoints(Data(Return("A1001", Guid.NewGuid().ToString(), 10))).status.StatusMessage,
+            });
         }
 
         [Fact]

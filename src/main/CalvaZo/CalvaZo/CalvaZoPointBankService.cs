@@ -566,7 +566,7 @@ namespace CalvaZo
                 EventServiceHelper.MakeLogEntry("Received AccountInfoResponse from CalvaZo", this.providerEvent, AppDomain.CurrentDomain.FriendlyName, httpResponseExcerpt.ToString(), Maritz.MMS.Entities.Performance.Severity.Verbose);
                 serviceCallStatus = this.PopulateStatus(ErrorFields.SUCCESS, new Dictionary<string, string>(), true);
             }
-            catch (TimeoutException timEx)
+            catch (AggregateException timEx) when (timEx.InnerException is OperationCanceledException)
             {
                 this.UpdateProviderEvent(Maritz.MMS.Entities.Performance.Mode.Failure);
                 serviceCallStatus = this.PopulateStatus(ErrorFields.TIMEOUT, new Dictionary<string, string>(), true);
@@ -807,7 +807,7 @@ namespace CalvaZo
                 EventServiceHelper.MakeLogEntry("Received DemographicsResponse from CalvaZo", this.providerEvent, AppDomain.CurrentDomain.FriendlyName, httpResponseExcerpt.ToString(), Maritz.MMS.Entities.Performance.Severity.Verbose);
                 serviceCallStatus = this.PopulateStatus(ErrorFields.SUCCESS, new Dictionary<string, string>(), true);
             }
-            catch (TimeoutException timEx)
+            catch (AggregateException timEx) when (timEx.InnerException is OperationCanceledException)
             {
                 this.UpdateProviderEvent(Maritz.MMS.Entities.Performance.Mode.Failure);
                 serviceCallStatus = this.PopulateStatus(ErrorFields.TIMEOUT, new Dictionary<string, string>(), true);
@@ -1020,7 +1020,7 @@ namespace CalvaZo
                 EventServiceHelper.MakeLogEntry("PointBalance Response from CalvaZo", this.providerEvent, AppDomain.CurrentDomain.FriendlyName, httpResponseExcerpt.ToString(), Maritz.MMS.Entities.Performance.Severity.Verbose);
                 serviceCallStatus = this.PopulateStatus(ErrorFields.SUCCESS, new Dictionary<string, string>(), true);
             }
-            catch (TimeoutException timEx)
+            catch (AggregateException timEx) when (timEx.InnerException is OperationCanceledException)
             {
                 this.UpdateProviderEvent(Maritz.MMS.Entities.Performance.Mode.Failure);
                 serviceCallStatus = this.PopulateStatus(ErrorFields.TIMEOUT, new Dictionary<string, string>(), true);
@@ -1276,7 +1276,7 @@ namespace CalvaZo
                 EventServiceHelper.MakeLogEntry("Received RedeemPoints Response from CalvaZo", this.providerEvent, AppDomain.CurrentDomain.FriendlyName, httpResponseExcerpt.ToString(), Maritz.MMS.Entities.Performance.Severity.Verbose);
                 serviceCallStatus = this.PopulateStatus(ErrorFields.SUCCESS, new Dictionary<string, string>(), true);
             }
-            catch (TimeoutException timEx)
+            catch (AggregateException timEx) when (timEx.InnerException is OperationCanceledException)
             {
                 this.UpdateProviderEvent(Maritz.MMS.Entities.Performance.Mode.Failure);
                 serviceCallStatus = this.PopulateStatus(ErrorFields.TIMEOUT, new Dictionary<string, string>(), true);
@@ -1499,7 +1499,7 @@ namespace CalvaZo
                 EventServiceHelper.MakeLogEntry("Received ReturnPoints Response from CalvaZo", this.providerEvent, AppDomain.CurrentDomain.FriendlyName, httpResponseExcerpt.ToString(), Maritz.MMS.Entities.Performance.Severity.Verbose);
                 serviceCallStatus = this.PopulateStatus(ErrorFields.SUCCESS, new Dictionary<string, string>(), true);
             }
-            catch (TimeoutException timEx)
+            catch (AggregateException timEx) when (timEx.InnerException is OperationCanceledException)
             {
                 this.UpdateProviderEvent(Maritz.MMS.Entities.Performance.Mode.Failure);
                 serviceCallStatus = this.PopulateStatus(ErrorFields.TIMEOUT, new Dictionary<string, string>(), true);
