@@ -537,7 +537,7 @@ namespace CalvaZo
                 this.InitializeProviderEvent(this.marsEvent, "Participant");
                 EventServiceHelper.MakeLogEntry("Sending AccountInfoRequest to CalvaZo", this.providerEvent, AppDomain.CurrentDomain.FriendlyName, calvaZoAccountInfoRequest, Maritz.MMS.Entities.Performance.Severity.Verbose);
                 this.providerEvent.StartDateTime = DateTime.Now;
-                dynamic httpResponseExcerpt;
+                dynamic httpResponseContent;
                 using (HttpClient client = new HttpClient())
                 {
                     string credentials = string.Format("{0}:{1}", calvaZoAccountInfoRequest.AccountIdentifier, calvaZoAccountInfoRequest.ProgramId);
@@ -546,15 +546,15 @@ namespace CalvaZo
                     client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", credentials);
                     client.BaseAddress = new Uri(baseAddress);
                     HttpResponseMessage httpResponse = client.GetAsync(ConfigurationManager.AppSettings["AccountInfoUri"]).Result;
-                    httpResponseExcerpt = httpResponse.Content.ReadAsAsync<object>().Result;
+                    httpResponseContent = httpResponse.Content.ReadAsAsync<object>().Result;
 
                     if (httpResponse.IsSuccessStatusCode)
                     {
-                        accountInfoResponse = this.serializer.Deserialize<CalvaZo.ProviderObjects.AccountInfoResponse>(httpResponseExcerpt.ToString());
+                        accountInfoResponse = this.serializer.Deserialize<CalvaZo.ProviderObjects.AccountInfoResponse>(httpResponseContent.ToString());
                     }
                     else
                     {
-                        CalvaZo.ProviderObjects.ErrorResponse remoteErrorResponse = this.serializer.Deserialize<CalvaZo.ProviderObjects.ErrorResponse>(httpResponseExcerpt.ToString());
+                        CalvaZo.ProviderObjects.ErrorResponse remoteErrorResponse = this.serializer.Deserialize<CalvaZo.ProviderObjects.ErrorResponse>(httpResponseContent.ToString());
                         accountInfoResponse = new CalvaZo.ProviderObjects.AccountInfoResponse();
                         accountInfoResponse.ErrorCode = remoteErrorResponse.ErrorCode;
                         accountInfoResponse.Message = remoteErrorResponse.Message;
@@ -563,7 +563,7 @@ namespace CalvaZo
 
                 this.UpdateProviderEvent(Maritz.MMS.Entities.Performance.Mode.Complete);
 
-                EventServiceHelper.MakeLogEntry("Received AccountInfoResponse from CalvaZo", this.providerEvent, AppDomain.CurrentDomain.FriendlyName, httpResponseExcerpt.ToString(), Maritz.MMS.Entities.Performance.Severity.Verbose);
+                EventServiceHelper.MakeLogEntry("Received AccountInfoResponse from CalvaZo", this.providerEvent, AppDomain.CurrentDomain.FriendlyName, httpResponseContent.ToString(), Maritz.MMS.Entities.Performance.Severity.Verbose);
                 serviceCallStatus = this.PopulateStatus(ErrorFields.SUCCESS, new Dictionary<string, string>(), true);
             }
             catch (AggregateException timEx) when (timEx.InnerException is OperationCanceledException)
@@ -777,7 +777,7 @@ namespace CalvaZo
                 this.InitializeProviderEvent(this.marsEvent, "Participant");
                 EventServiceHelper.MakeLogEntry("Sending Demographics Request to CalvaZo", this.providerEvent, AppDomain.CurrentDomain.FriendlyName, getDemographicsRequest, Maritz.MMS.Entities.Performance.Severity.Verbose);
                 this.providerEvent.StartDateTime = DateTime.Now;
-                dynamic httpResponseExcerpt;
+                dynamic httpResponseContent;
                 using (HttpClient client = new HttpClient())
                 {
                     int timeOut;
@@ -787,15 +787,15 @@ namespace CalvaZo
                     client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", credentials);
                     client.BaseAddress = new Uri(baseAddress);
                     HttpResponseMessage httpResponse = client.GetAsync(ConfigurationManager.AppSettings["DemographicsUri"]).Result;
-                    httpResponseExcerpt = httpResponse.Content.ReadAsAsync<object>().Result;
+                    httpResponseContent = httpResponse.Content.ReadAsAsync<object>().Result;
 
                     if (httpResponse.IsSuccessStatusCode)
                     {
-                        accountInfoResponse = this.serializer.Deserialize<CalvaZo.ProviderObjects.DemographicsResponse>(httpResponseExcerpt.ToString());
+                        accountInfoResponse = this.serializer.Deserialize<CalvaZo.ProviderObjects.DemographicsResponse>(httpResponseContent.ToString());
                     }
                     else
                     {
-                        CalvaZo.ProviderObjects.ErrorResponse remoteErrorResponse = this.serializer.Deserialize<CalvaZo.ProviderObjects.ErrorResponse>(httpResponseExcerpt.ToString());
+                        CalvaZo.ProviderObjects.ErrorResponse remoteErrorResponse = this.serializer.Deserialize<CalvaZo.ProviderObjects.ErrorResponse>(httpResponseContent.ToString());
                         accountInfoResponse = new CalvaZo.ProviderObjects.DemographicsResponse();
                         accountInfoResponse.ErrorCode = remoteErrorResponse.ErrorCode;
                         accountInfoResponse.Message = remoteErrorResponse.Message;
@@ -804,7 +804,7 @@ namespace CalvaZo
 
                 this.UpdateProviderEvent(Maritz.MMS.Entities.Performance.Mode.Complete);
 
-                EventServiceHelper.MakeLogEntry("Received DemographicsResponse from CalvaZo", this.providerEvent, AppDomain.CurrentDomain.FriendlyName, httpResponseExcerpt.ToString(), Maritz.MMS.Entities.Performance.Severity.Verbose);
+                EventServiceHelper.MakeLogEntry("Received DemographicsResponse from CalvaZo", this.providerEvent, AppDomain.CurrentDomain.FriendlyName, httpResponseContent.ToString(), Maritz.MMS.Entities.Performance.Severity.Verbose);
                 serviceCallStatus = this.PopulateStatus(ErrorFields.SUCCESS, new Dictionary<string, string>(), true);
             }
             catch (AggregateException timEx) when (timEx.InnerException is OperationCanceledException)
@@ -991,7 +991,7 @@ namespace CalvaZo
                 this.InitializeProviderEvent(this.marsEvent, "AccountBalance");
                 EventServiceHelper.MakeLogEntry("Sending PointBalance request to CalvaZo", this.providerEvent, AppDomain.CurrentDomain.FriendlyName, calvaZoPointBalanceRequest, Maritz.MMS.Entities.Performance.Severity.Verbose);
                 this.providerEvent.StartDateTime = DateTime.Now;
-                dynamic httpResponseExcerpt;
+                dynamic httpResponseContent;
                 using (HttpClient client = new HttpClient())
                 {
                     string credentials = string.Format("{0}:{1}", calvaZoPointBalanceRequest.AccountIdentifier, calvaZoPointBalanceRequest.ProgramId);
@@ -1000,15 +1000,15 @@ namespace CalvaZo
                     client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", credentials);
                     client.BaseAddress = new Uri(baseAddress);
                     HttpResponseMessage httpResponse = client.GetAsync(ConfigurationManager.AppSettings["PointBalanceUri"]).Result;
-                    httpResponseExcerpt = httpResponse.Content.ReadAsAsync<object>().Result;
+                    httpResponseContent = httpResponse.Content.ReadAsAsync<object>().Result;
 
                     if (httpResponse.IsSuccessStatusCode)
                     {
-                        accountInfoResponse = this.serializer.Deserialize<CalvaZo.ProviderObjects.PointBalanceResponse>(httpResponseExcerpt.ToString());
+                        accountInfoResponse = this.serializer.Deserialize<CalvaZo.ProviderObjects.PointBalanceResponse>(httpResponseContent.ToString());
                     }
                     else
                     {
-                        CalvaZo.ProviderObjects.ErrorResponse remoteErrorResponse = this.serializer.Deserialize<CalvaZo.ProviderObjects.ErrorResponse>(httpResponseExcerpt.ToString());
+                        CalvaZo.ProviderObjects.ErrorResponse remoteErrorResponse = this.serializer.Deserialize<CalvaZo.ProviderObjects.ErrorResponse>(httpResponseContent.ToString());
                         accountInfoResponse = new CalvaZo.ProviderObjects.PointBalanceResponse();
                         accountInfoResponse.ErrorCode = remoteErrorResponse.ErrorCode;
                         accountInfoResponse.Message = remoteErrorResponse.Message;
@@ -1017,7 +1017,7 @@ namespace CalvaZo
 
                 this.UpdateProviderEvent(Maritz.MMS.Entities.Performance.Mode.Complete);
 
-                EventServiceHelper.MakeLogEntry("PointBalance Response from CalvaZo", this.providerEvent, AppDomain.CurrentDomain.FriendlyName, httpResponseExcerpt.ToString(), Maritz.MMS.Entities.Performance.Severity.Verbose);
+                EventServiceHelper.MakeLogEntry("PointBalance Response from CalvaZo", this.providerEvent, AppDomain.CurrentDomain.FriendlyName, httpResponseContent.ToString(), Maritz.MMS.Entities.Performance.Severity.Verbose);
                 serviceCallStatus = this.PopulateStatus(ErrorFields.SUCCESS, new Dictionary<string, string>(), true);
             }
             catch (AggregateException timEx) when (timEx.InnerException is OperationCanceledException)
@@ -1242,7 +1242,7 @@ namespace CalvaZo
                 this.InitializeProviderEvent(this.marsEvent, "AccountWithdraw");
                 EventServiceHelper.MakeLogEntry("Sending RedeemPoints request to CalvaZo", this.providerEvent, AppDomain.CurrentDomain.FriendlyName, calvaZoRedeemPointsRequest, Maritz.MMS.Entities.Performance.Severity.Verbose);
                 this.providerEvent.StartDateTime = DateTime.Now;
-                dynamic httpResponseExcerpt;
+                dynamic httpResponseContent;
                 using (HttpClient client = new HttpClient())
                 {
                     if (searchOptions != null && searchOptions.participantIdentity != null && applicationData != null)
@@ -1256,15 +1256,15 @@ namespace CalvaZo
                     client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", passwordToSend);
                     client.BaseAddress = new Uri(baseAddress);
                     HttpResponseMessage httpResponse = client.PutAsJsonAsync(ConfigurationManager.AppSettings["RedeemPointsUri"], calvaZoRedeemPointsRequest).Result;
-                    httpResponseExcerpt = httpResponse.Content.ReadAsAsync<object>().Result;
+                    httpResponseContent = httpResponse.Content.ReadAsAsync<object>().Result;
 
                     if (httpResponse.IsSuccessStatusCode)
                     {
-                        redeemPointsResponse = this.serializer.Deserialize<CalvaZo.ProviderObjects.RedeemPointsResponse>(httpResponseExcerpt.ToString());
+                        redeemPointsResponse = this.serializer.Deserialize<CalvaZo.ProviderObjects.RedeemPointsResponse>(httpResponseContent.ToString());
                     }
                     else
                     {
-                        ProviderObjects.ErrorResponse remoteErrorResponse = this.serializer.Deserialize<CalvaZo.ProviderObjects.ErrorResponse>(httpResponseExcerpt.ToString());
+                        ProviderObjects.ErrorResponse remoteErrorResponse = this.serializer.Deserialize<CalvaZo.ProviderObjects.ErrorResponse>(httpResponseContent.ToString());
                         redeemPointsResponse = new CalvaZo.ProviderObjects.RedeemPointsResponse();
                         redeemPointsResponse.ErrorCode = remoteErrorResponse.ErrorCode;
                         redeemPointsResponse.Message = remoteErrorResponse.Message;
@@ -1273,7 +1273,7 @@ namespace CalvaZo
 
                 this.UpdateProviderEvent(Maritz.MMS.Entities.Performance.Mode.Complete);
 
-                EventServiceHelper.MakeLogEntry("Received RedeemPoints Response from CalvaZo", this.providerEvent, AppDomain.CurrentDomain.FriendlyName, httpResponseExcerpt.ToString(), Maritz.MMS.Entities.Performance.Severity.Verbose);
+                EventServiceHelper.MakeLogEntry("Received RedeemPoints Response from CalvaZo", this.providerEvent, AppDomain.CurrentDomain.FriendlyName, httpResponseContent.ToString(), Maritz.MMS.Entities.Performance.Severity.Verbose);
                 serviceCallStatus = this.PopulateStatus(ErrorFields.SUCCESS, new Dictionary<string, string>(), true);
             }
             catch (AggregateException timEx) when (timEx.InnerException is OperationCanceledException)
@@ -1465,7 +1465,7 @@ namespace CalvaZo
                 this.InitializeProviderEvent(this.marsEvent, "AccountReturn");
                 EventServiceHelper.MakeLogEntry("Sending ReturnPoints request to CalvaZo", this.providerEvent, AppDomain.CurrentDomain.FriendlyName, returnPointRequest, Maritz.MMS.Entities.Performance.Severity.Verbose);
                 this.providerEvent.StartDateTime = DateTime.Now;
-                dynamic httpResponseExcerpt;
+                dynamic httpResponseContent;
                 using (HttpClient client = new HttpClient())
                 {
                     if (searchOptions != null && searchOptions.participantIdentity != null && appData != null)
@@ -1479,15 +1479,15 @@ namespace CalvaZo
                     client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", passwordToSend);
                     client.BaseAddress = new Uri(baseAddress);
                     HttpResponseMessage httpResponse = client.PutAsJsonAsync(ConfigurationManager.AppSettings["ReturnPointsUri"], returnPointRequest).Result;
-                    httpResponseExcerpt = httpResponse.Content.ReadAsAsync<object>().Result;
+                    httpResponseContent = httpResponse.Content.ReadAsAsync<object>().Result;
 
                     if (httpResponse.IsSuccessStatusCode)
                     {
-                        returnPointResponse = this.serializer.Deserialize<CalvaZo.ProviderObjects.ReturnPointsResponse>(httpResponseExcerpt.ToString());
+                        returnPointResponse = this.serializer.Deserialize<CalvaZo.ProviderObjects.ReturnPointsResponse>(httpResponseContent.ToString());
                     }
                     else
                     {
-                        ProviderObjects.ErrorResponse remoteErrorResponse = this.serializer.Deserialize<CalvaZo.ProviderObjects.ErrorResponse>(httpResponseExcerpt.ToString());
+                        ProviderObjects.ErrorResponse remoteErrorResponse = this.serializer.Deserialize<CalvaZo.ProviderObjects.ErrorResponse>(httpResponseContent.ToString());
                         returnPointResponse = new CalvaZo.ProviderObjects.ReturnPointsResponse();
                         returnPointResponse.ErrorCode = remoteErrorResponse.ErrorCode;
                         returnPointResponse.Message = remoteErrorResponse.Message;
@@ -1496,7 +1496,7 @@ namespace CalvaZo
 
                 this.UpdateProviderEvent(Maritz.MMS.Entities.Performance.Mode.Complete);
 
-                EventServiceHelper.MakeLogEntry("Received ReturnPoints Response from CalvaZo", this.providerEvent, AppDomain.CurrentDomain.FriendlyName, httpResponseExcerpt.ToString(), Maritz.MMS.Entities.Performance.Severity.Verbose);
+                EventServiceHelper.MakeLogEntry("Received ReturnPoints Response from CalvaZo", this.providerEvent, AppDomain.CurrentDomain.FriendlyName, httpResponseContent.ToString(), Maritz.MMS.Entities.Performance.Severity.Verbose);
                 serviceCallStatus = this.PopulateStatus(ErrorFields.SUCCESS, new Dictionary<string, string>(), true);
             }
             catch (AggregateException timEx) when (timEx.InnerException is OperationCanceledException)
