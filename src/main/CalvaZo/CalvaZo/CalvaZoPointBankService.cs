@@ -74,7 +74,7 @@ namespace CalvaZo
             {
                 cancelPointsResponse = this.CancelPoints(data.MethodData as Maritz.MMS.Entities.PointsBank.CancelPointsSearchOptions, data.appData, data.iEvent);
             }
-            catch (Exception accountInfoEx)
+            catch (Exception cancelPointsEx)
             {
                 if (cancelPointsResponse == null)
                 {
@@ -85,7 +85,7 @@ namespace CalvaZo
                 parameters.Add("ErrorCode", Convert.ToString(GetStatusCodeFromErrorMessage(ErrorFields.PROCESS_FAILURE)));
                 parameters.Add("ErrorDescription", "ProcessingError");
                 cancelPointsResponse.status = PopulateStatus(ErrorFields.PROCESS_FAILURE, parameters, true);
-                EventServiceHelper.MakeLogEntry("ProcessingError", this.marsEvent, accountInfoEx, AppDomain.CurrentDomain.FriendlyName, Maritz.MMS.Entities.Performance.Severity.Critical);
+                EventServiceHelper.MakeLogEntry("ProcessingError", this.marsEvent, cancelPointsEx, AppDomain.CurrentDomain.FriendlyName, Maritz.MMS.Entities.Performance.Severity.Critical);
             }
             return cancelPointsResponse;
         }
@@ -102,7 +102,7 @@ namespace CalvaZo
             {
                 getDemographicResult = this.Demographics(data.MethodData as Maritz.MMS.Entities.PointsBank.ParticipantIdentity, data.appData, data.iEvent);
             }
-            catch (Exception accountInfoEx)
+            catch (Exception demographicsEx)
             {
                 if (getDemographicResult == null)
                 {
@@ -113,7 +113,7 @@ namespace CalvaZo
                 parameters.Add("ErrorCode", Convert.ToString(GetStatusCodeFromErrorMessage(ErrorFields.PROCESS_FAILURE)));
                 parameters.Add("ErrorDescription", "ProcessingError");
                 getDemographicResult.status = PopulateStatus(ErrorFields.PROCESS_FAILURE, parameters, true);
-                EventServiceHelper.MakeLogEntry("ProcessingError", this.marsEvent, accountInfoEx, AppDomain.CurrentDomain.FriendlyName, Maritz.MMS.Entities.Performance.Severity.Critical);
+                EventServiceHelper.MakeLogEntry("ProcessingError", this.marsEvent, demographicsEx, AppDomain.CurrentDomain.FriendlyName, Maritz.MMS.Entities.Performance.Severity.Critical);
             }
             return getDemographicResult;
         }
@@ -130,7 +130,7 @@ namespace CalvaZo
             {
                 pointBalanceResponse = this.PointBalance(data.MethodData as Maritz.MMS.Entities.PointsBank.ParticipantIdentity, data.appData, data.iEvent);
             }
-            catch (Exception accountInfoEx)
+            catch (Exception pointBalanceEx)
             {
                 if (pointBalanceResponse == null)
                 {
@@ -141,7 +141,7 @@ namespace CalvaZo
                 parameters.Add("ErrorCode", Convert.ToString(GetStatusCodeFromErrorMessage(ErrorFields.PROCESS_FAILURE)));
                 parameters.Add("ErrorDescription", "ProcessingError");
                 pointBalanceResponse.status = PopulateStatus(ErrorFields.PROCESS_FAILURE, parameters, true);
-                EventServiceHelper.MakeLogEntry("ProcessingError", this.marsEvent, accountInfoEx, AppDomain.CurrentDomain.FriendlyName, Maritz.MMS.Entities.Performance.Severity.Critical);
+                EventServiceHelper.MakeLogEntry("ProcessingError", this.marsEvent, pointBalanceEx, AppDomain.CurrentDomain.FriendlyName, Maritz.MMS.Entities.Performance.Severity.Critical);
             }
             return pointBalanceResponse;
         }
@@ -158,7 +158,7 @@ namespace CalvaZo
             {
                 redeemPointsResponse = this.RedeemPoints(data.MethodData as Maritz.MMS.Entities.PointsBank.RedeemPointsSearchOptions, data.appData, data.iEvent);
             }
-            catch (Exception accountInfoEx)
+            catch (Exception redeemPointsEx)
             {
                 if (redeemPointsResponse == null)
                 {
@@ -169,7 +169,7 @@ namespace CalvaZo
                 parameters.Add("ErrorCode", Convert.ToString(GetStatusCodeFromErrorMessage(ErrorFields.PROCESS_FAILURE)));
                 parameters.Add("ErrorDescription", "ProcessingError");
                 redeemPointsResponse.status = PopulateStatus(ErrorFields.PROCESS_FAILURE, parameters, true);
-                EventServiceHelper.MakeLogEntry("ProcessingError", this.marsEvent, accountInfoEx, AppDomain.CurrentDomain.FriendlyName, Maritz.MMS.Entities.Performance.Severity.Critical);
+                EventServiceHelper.MakeLogEntry("ProcessingError", this.marsEvent, redeemPointsEx, AppDomain.CurrentDomain.FriendlyName, Maritz.MMS.Entities.Performance.Severity.Critical);
             }
             return redeemPointsResponse;
         }
@@ -211,7 +211,7 @@ namespace CalvaZo
             {
                 issuePointsResponse = this.IssuePoints(data.MethodData as Maritz.MMS.Entities.PointsBank.IssuePointsSearchOptions, data.appData, data.iEvent);
             }
-            catch (Exception accountInfoEx)
+            catch (Exception issuePointsEx)
             {
                 if (issuePointsResponse == null)
                 {
@@ -222,7 +222,7 @@ namespace CalvaZo
                 parameters.Add("ErrorCode", Convert.ToString(GetStatusCodeFromErrorMessage(ErrorFields.PROCESS_FAILURE)));
                 parameters.Add("ErrorDescription", "ProcessingError");
                 issuePointsResponse.status = PopulateStatus(ErrorFields.PROCESS_FAILURE, parameters, true);
-                EventServiceHelper.MakeLogEntry("ProcessingError", this.marsEvent, accountInfoEx, AppDomain.CurrentDomain.FriendlyName, Maritz.MMS.Entities.Performance.Severity.Critical);
+                EventServiceHelper.MakeLogEntry("ProcessingError", this.marsEvent, issuePointsEx, AppDomain.CurrentDomain.FriendlyName, Maritz.MMS.Entities.Performance.Severity.Critical);
             }
             return issuePointsResponse;
         }
@@ -239,7 +239,7 @@ namespace CalvaZo
             {
                 reversePointsResponse = this.ReversePoints(data.MethodData as Maritz.MMS.Entities.PointsBank.ReversePointsSearchOptions, data.appData, data.iEvent);
             }
-            catch (Exception accountInfoEx)
+            catch (Exception reversePointsEx)
             {
                 if (reversePointsResponse == null)
                 {
@@ -250,7 +250,7 @@ namespace CalvaZo
                 parameters.Add("ErrorCode", Convert.ToString(GetStatusCodeFromErrorMessage(ErrorFields.PROCESS_FAILURE)));
                 parameters.Add("ErrorDescription", "ProcessingError");
                 reversePointsResponse.status = PopulateStatus(ErrorFields.PROCESS_FAILURE, parameters, true);
-                EventServiceHelper.MakeLogEntry("ProcessingError", this.marsEvent, accountInfoEx, AppDomain.CurrentDomain.FriendlyName, Maritz.MMS.Entities.Performance.Severity.Critical);
+                EventServiceHelper.MakeLogEntry("ProcessingError", this.marsEvent, reversePointsEx, AppDomain.CurrentDomain.FriendlyName, Maritz.MMS.Entities.Performance.Severity.Critical);
             }
             return reversePointsResponse;
         }
@@ -267,7 +267,7 @@ namespace CalvaZo
             {
                 transactionHistoryResponse = this.TransactionHistory(data.MethodData as Maritz.MMS.Entities.PointsBank.TransactionSearchOptions, data.appData, data.iEvent);
             }
-            catch (Exception accountInfoEx)
+            catch (Exception transactionHistoryEx)
             {
                 if (transactionHistoryResponse == null)
                 {
@@ -278,7 +278,7 @@ namespace CalvaZo
                 parameters.Add("ErrorCode", Convert.ToString(GetStatusCodeFromErrorMessage(ErrorFields.PROCESS_FAILURE)));
                 parameters.Add("ErrorDescription", "ProcessingError");
                 transactionHistoryResponse.status = PopulateStatus(ErrorFields.PROCESS_FAILURE, parameters, true);
-                EventServiceHelper.MakeLogEntry("ProcessingError", this.marsEvent, accountInfoEx, AppDomain.CurrentDomain.FriendlyName, Maritz.MMS.Entities.Performance.Severity.Critical);
+                EventServiceHelper.MakeLogEntry("ProcessingError", this.marsEvent, transactionHistoryEx, AppDomain.CurrentDomain.FriendlyName, Maritz.MMS.Entities.Performance.Severity.Critical);
             }
             return transactionHistoryResponse;
         }
@@ -323,7 +323,7 @@ namespace CalvaZo
             {
                 serviceStatusCheckResponse = this.ServiceStatusCheck(data.MethodData as Maritz.MMS.Entities.PointsBank.ServiceStatusCheckSearchOptions, data.appData, data.iEvent);
             }
-            catch (Exception accountInfoEx)
+            catch (Exception serviceStatusCheckEx)
             {
                 if (serviceStatusCheckResponse == null)
                 {
@@ -334,7 +334,7 @@ namespace CalvaZo
                 parameters.Add("ErrorCode", Convert.ToString(GetStatusCodeFromErrorMessage(ErrorFields.PROCESS_FAILURE)));
                 parameters.Add("ErrorDescription", "ProcessingError");
                 serviceStatusCheckResponse.status = PopulateStatus(ErrorFields.PROCESS_FAILURE, parameters, true);
-                EventServiceHelper.MakeLogEntry("ProcessingError", this.marsEvent, accountInfoEx, AppDomain.CurrentDomain.FriendlyName, Maritz.MMS.Entities.Performance.Severity.Critical);
+                EventServiceHelper.MakeLogEntry("ProcessingError", this.marsEvent, serviceStatusCheckEx, AppDomain.CurrentDomain.FriendlyName, Maritz.MMS.Entities.Performance.Severity.Critical);
             }
             return serviceStatusCheckResponse;
         }
@@ -590,29 +590,29 @@ namespace CalvaZo
         /// <returns></returns>
         public Maritz.MMS.Entities.PointsBank.DemographicsSearchResult Demographics(Maritz.MMS.Entities.PointsBank.ParticipantIdentity participantIdentity, MarsFramework.Entities.ApplicationData appData, Maritz.MMS.Entities.Performance.Interfaces.IEvent iEvent)
         {
-            Maritz.MMS.Entities.PointsBank.DemographicsSearchResult demographicsRespone = null;
+            Maritz.MMS.Entities.PointsBank.DemographicsSearchResult demographicsResponse = null;
             Maritz.MMS.Entities.Core.ServiceStatus validationStatus;
-            CalvaZo.ProviderObjects.DemographicsRequest calvaZoDemogrpahicRequest = null;
+            CalvaZo.ProviderObjects.DemographicsRequest calvaZoDemographicsRequest = null;
             try
             {
                 this.marsEvent = iEvent;
-                demographicsRespone = this.InitializeDemographicsResponse(participantIdentity);
+                demographicsResponse = this.InitializeDemographicsResponse(participantIdentity);
                 validationStatus = this.ValidateDemographicsRequest(participantIdentity);
                 if (validationStatus.StatusCode == this.GetStatusCodeFromErrorMessage(ErrorFields.SUCCESS))
                 {
-                    calvaZoDemogrpahicRequest = this.BuildDemographicsRequest(participantIdentity, appData);
-                    demographicsRespone = this.ProcessDemographicsResponse(calvaZoDemogrpahicRequest);
+                    calvaZoDemographicsRequest = this.BuildDemographicsRequest(participantIdentity, appData);
+                    demographicsResponse = this.ProcessDemographicsResponse(calvaZoDemographicsRequest);
                 }
                 else
                 {
-                    demographicsRespone.status = validationStatus;
+                    demographicsResponse.status = validationStatus;
                 }
             }
             catch
             {
                 throw;
             }
-            return demographicsRespone;
+            return demographicsResponse;
         }
         
         /// <summary>
@@ -622,22 +622,22 @@ namespace CalvaZo
         /// <returns></returns>
         private Maritz.MMS.Entities.PointsBank.DemographicsSearchResult InitializeDemographicsResponse(Maritz.MMS.Entities.PointsBank.ParticipantIdentity participantIdentity)
         {
-            Maritz.MMS.Entities.PointsBank.DemographicsSearchResult accountInfoResponse = null;
+            Maritz.MMS.Entities.PointsBank.DemographicsSearchResult demographicsResponse = null;
             try
             {
-                accountInfoResponse = new Maritz.MMS.Entities.PointsBank.DemographicsSearchResult();
-                accountInfoResponse.participant = new Maritz.MMS.Entities.PointsBank.Participant();
+                demographicsResponse = new Maritz.MMS.Entities.PointsBank.DemographicsSearchResult();
+                demographicsResponse.participant = new Maritz.MMS.Entities.PointsBank.Participant();
                 
                 if (participantIdentity != null)
                 {
-                    accountInfoResponse.participant.participantIdentity = participantIdentity;
+                    demographicsResponse.participant.participantIdentity = participantIdentity;
                 }
             }
             catch
             {
                 throw;
             }
-            return accountInfoResponse;
+            return demographicsResponse;
         }
 
         /// <summary>
@@ -675,18 +675,18 @@ namespace CalvaZo
         /// <returns></returns>
         private CalvaZo.ProviderObjects.DemographicsRequest BuildDemographicsRequest(Maritz.MMS.Entities.PointsBank.ParticipantIdentity participantIdentity, MarsFramework.Entities.ApplicationData appData)
         {
-            CalvaZo.ProviderObjects.DemographicsRequest calvaZoDemogrpahicRequest = null;
+            CalvaZo.ProviderObjects.DemographicsRequest calvaZoDemographicsRequest = null;
             try
             {
-                calvaZoDemogrpahicRequest = new CalvaZo.ProviderObjects.DemographicsRequest();
-                calvaZoDemogrpahicRequest.AccountIdentifier = participantIdentity != null ? participantIdentity.accountIdentifier : string.Empty;
-                calvaZoDemogrpahicRequest.ProgramId = appData.GetAttributeValueByCd("ClientIdentifier") != null ? appData.GetAttributeValueByCd("ClientIdentifier") : string.Empty;
+                calvaZoDemographicsRequest = new CalvaZo.ProviderObjects.DemographicsRequest();
+                calvaZoDemographicsRequest.AccountIdentifier = participantIdentity != null ? participantIdentity.accountIdentifier : string.Empty;
+                calvaZoDemographicsRequest.ProgramId = appData.GetAttributeValueByCd("ClientIdentifier") != null ? appData.GetAttributeValueByCd("ClientIdentifier") : string.Empty;
             }
             catch (Exception getDemographicReqEx)
             {
                 throw;
             }
-            return calvaZoDemogrpahicRequest;
+            return calvaZoDemographicsRequest;
         }
 
         /// <summary>
@@ -765,7 +765,7 @@ namespace CalvaZo
         /// <returns></returns>
         private CalvaZo.ProviderObjects.DemographicsResponse InvokeCalvaZoForDemographics(CalvaZo.ProviderObjects.DemographicsRequest getDemographicsRequest, out Maritz.MMS.Entities.Core.ServiceStatus serviceCallStatus)
         {
-            CalvaZo.ProviderObjects.DemographicsResponse accountInfoResponse = null;
+            CalvaZo.ProviderObjects.DemographicsResponse demographicsResponse = null;
             serviceCallStatus = new Maritz.MMS.Entities.Core.ServiceStatus();
             string baseAddress = string.Empty;
             if (ConfigurationManager.AppSettings["BaseAddress"] != null)
@@ -791,14 +791,14 @@ namespace CalvaZo
 
                     if (httpResponse.IsSuccessStatusCode)
                     {
-                        accountInfoResponse = this.serializer.Deserialize<CalvaZo.ProviderObjects.DemographicsResponse>(httpResponseContent.ToString());
+                        demographicsResponse = this.serializer.Deserialize<CalvaZo.ProviderObjects.DemographicsResponse>(httpResponseContent.ToString());
                     }
                     else
                     {
                         CalvaZo.ProviderObjects.ErrorResponse remoteErrorResponse = this.serializer.Deserialize<CalvaZo.ProviderObjects.ErrorResponse>(httpResponseContent.ToString());
-                        accountInfoResponse = new CalvaZo.ProviderObjects.DemographicsResponse();
-                        accountInfoResponse.ErrorCode = remoteErrorResponse.ErrorCode;
-                        accountInfoResponse.Message = remoteErrorResponse.Message;
+                        demographicsResponse = new CalvaZo.ProviderObjects.DemographicsResponse();
+                        demographicsResponse.ErrorCode = remoteErrorResponse.ErrorCode;
+                        demographicsResponse.Message = remoteErrorResponse.Message;
                     }
                 }
 
@@ -819,7 +819,7 @@ namespace CalvaZo
                 serviceCallStatus = this.PopulateStatus(ErrorFields.SUBSYTEM_EXCEPTION, new Dictionary<string, string>(), true);
                 EventServiceHelper.MakeLogEntry("ProcessingError", this.providerEvent, ex, AppDomain.CurrentDomain.FriendlyName, Maritz.MMS.Entities.Performance.Severity.Critical);
             }
-            return accountInfoResponse;
+            return demographicsResponse;
         }
 
         /// <summary>
@@ -931,15 +931,15 @@ namespace CalvaZo
         /// <summary>
         /// After reacing API response processes the response
         /// </summary>
-        /// <param name="CalvaZoAccountInfoRequest"></param>
+        /// <param name="calvaZoPointBalanceRequest"></param>
         /// <returns></returns>
-        private Maritz.MMS.Entities.PointsBank.PointBalanceSearchResult ProcessPointBalanceResponse(CalvaZo.ProviderObjects.PointBalanceRequest CalvaZoAccountInfoRequest)
+        private Maritz.MMS.Entities.PointsBank.PointBalanceSearchResult ProcessPointBalanceResponse(CalvaZo.ProviderObjects.PointBalanceRequest calvaZoPointBalanceRequest)
         {
             Maritz.MMS.Entities.Core.ServiceStatus remoteServiceStatus = null;
             Maritz.MMS.Entities.PointsBank.PointBalanceSearchResult pointBalanceResponse = new Maritz.MMS.Entities.PointsBank.PointBalanceSearchResult();
             try
             {
-                CalvaZo.ProviderObjects.PointBalanceResponse calvaZoAccountBalanceResponse = this.InvokeCalvaZoForPointBalance(CalvaZoAccountInfoRequest, out remoteServiceStatus);
+                CalvaZo.ProviderObjects.PointBalanceResponse calvaZoAccountBalanceResponse = this.InvokeCalvaZoForPointBalance(calvaZoPointBalanceRequest, out remoteServiceStatus);
 
                 if (remoteServiceStatus.StatusCode == this.GetStatusCodeFromErrorMessage(ErrorFields.SUCCESS))
                 {
@@ -978,7 +978,7 @@ namespace CalvaZo
         /// <returns></returns>
         private CalvaZo.ProviderObjects.PointBalanceResponse InvokeCalvaZoForPointBalance(CalvaZo.ProviderObjects.PointBalanceRequest calvaZoPointBalanceRequest, out Maritz.MMS.Entities.Core.ServiceStatus serviceCallStatus)
         {
-            CalvaZo.ProviderObjects.PointBalanceResponse accountInfoResponse = null;
+            CalvaZo.ProviderObjects.PointBalanceResponse pointBalanceResponse = null;
             serviceCallStatus = new Maritz.MMS.Entities.Core.ServiceStatus();
             int timeOut;
             string baseAddress = string.Empty;
@@ -1004,14 +1004,14 @@ namespace CalvaZo
 
                     if (httpResponse.IsSuccessStatusCode)
                     {
-                        accountInfoResponse = this.serializer.Deserialize<CalvaZo.ProviderObjects.PointBalanceResponse>(httpResponseContent.ToString());
+                        pointBalanceResponse = this.serializer.Deserialize<CalvaZo.ProviderObjects.PointBalanceResponse>(httpResponseContent.ToString());
                     }
                     else
                     {
                         CalvaZo.ProviderObjects.ErrorResponse remoteErrorResponse = this.serializer.Deserialize<CalvaZo.ProviderObjects.ErrorResponse>(httpResponseContent.ToString());
-                        accountInfoResponse = new CalvaZo.ProviderObjects.PointBalanceResponse();
-                        accountInfoResponse.ErrorCode = remoteErrorResponse.ErrorCode;
-                        accountInfoResponse.Message = remoteErrorResponse.Message;
+                        pointBalanceResponse = new CalvaZo.ProviderObjects.PointBalanceResponse();
+                        pointBalanceResponse.ErrorCode = remoteErrorResponse.ErrorCode;
+                        pointBalanceResponse.Message = remoteErrorResponse.Message;
                     }
                 }
 
@@ -1032,7 +1032,7 @@ namespace CalvaZo
                 serviceCallStatus = this.PopulateStatus(ErrorFields.SUBSYTEM_EXCEPTION, new Dictionary<string, string>(), true);
                 EventServiceHelper.MakeLogEntry("ProcessingError", this.providerEvent, ex, AppDomain.CurrentDomain.FriendlyName, Maritz.MMS.Entities.Performance.Severity.Critical);
             }
-            return accountInfoResponse;
+            return pointBalanceResponse;
         }
 
         /// <summary>
@@ -1086,16 +1086,16 @@ namespace CalvaZo
         /// <returns></returns>
         private Maritz.MMS.Entities.PointsBank.RedeemPointsSearchResult InitializeRedeemPointsResponse()
         {
-            Maritz.MMS.Entities.PointsBank.RedeemPointsSearchResult getPointBalanceResponse = null;
+            Maritz.MMS.Entities.PointsBank.RedeemPointsSearchResult redeemPointsResponse = null;
             try
             {
-                getPointBalanceResponse = new Maritz.MMS.Entities.PointsBank.RedeemPointsSearchResult();
+                redeemPointsResponse = new Maritz.MMS.Entities.PointsBank.RedeemPointsSearchResult();
             }
             catch
             {
                 throw;
             }
-            return getPointBalanceResponse;
+            return redeemPointsResponse;
         }
 
         /// <summary>
@@ -1329,16 +1329,16 @@ namespace CalvaZo
         /// <returns></returns>
         private Maritz.MMS.Entities.PointsBank.ReturnPointsSearchResult InitializeReturnPointsResponse()
         {
-            Maritz.MMS.Entities.PointsBank.ReturnPointsSearchResult getPointBalanceResponse = null;
+            Maritz.MMS.Entities.PointsBank.ReturnPointsSearchResult returnPointsResponse = null;
             try
             {
-                getPointBalanceResponse = new Maritz.MMS.Entities.PointsBank.ReturnPointsSearchResult();
+                returnPointsResponse = new Maritz.MMS.Entities.PointsBank.ReturnPointsSearchResult();
             }
             catch
             {
                 throw;
             }
-            return getPointBalanceResponse;
+            return returnPointsResponse;
         }
 
         /// <summary>
@@ -1393,7 +1393,7 @@ namespace CalvaZo
                     }
                 }
             }
-            catch (Exception wishReturnReqEx)
+            catch (Exception returnPointReqEx)
             {
                 throw;
             }
