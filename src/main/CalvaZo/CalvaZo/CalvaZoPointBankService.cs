@@ -256,7 +256,7 @@ namespace CalvaZo
         }
 
         /// <summary>
-        /// This method is used to get the participants Point transaction Go.
+        /// This method is used to get the participants Point transaction history.
         /// </summary>
         /// <param name="data"></param>
         /// <returns></returns>
@@ -1607,7 +1607,7 @@ namespace CalvaZo
                         {
                             foreach (KeyValuePair<string, string> parameter in parameters)
                             {
-                                detailedMessage = detailedMessage.Replace(string.Format("{0}", parameter.Key), parameter.Value);
+                                detailedMessage = detailedMessage.Replace(parameter.Key, parameter.Value);
                                 detailedMessage = detailedMessage.Replace("{", "");
                                 detailedMessage = detailedMessage.Replace("}", "");
                             }
