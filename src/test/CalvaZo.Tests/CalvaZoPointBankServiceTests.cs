@@ -218,7 +218,7 @@ namespace CalvaZo.Tests
             AppDomain host = AppDomain.CreateDomain("SilentApi", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config });
             try
             {
-                host.DoCallBack(CallEachJobInThisDomain);
+                host.DoCallBack(CallEachOperationInThisDomain);
                 Assert.All((string[])host.GetData("statuses"), status => Assert.Equal(ErrorFields.TIMEOUT.Split('|')[2], status));
             }
             finally
@@ -229,7 +229,7 @@ namespace CalvaZo.Tests
             }
         }
 
-        private static void CallEachJobInThisDomain()
+        private static void CallEachOperationInThisDomain()
         {
             IPointsBankImpl pointsBank = new CalvaZoPointBankService();
             AppDomain.CurrentDomain.SetData("statuses", new[]
