@@ -365,7 +365,7 @@ namespace CalvaZo
                     accountInfoResponse.status = validationStatus;
                 }
             }
-            catch (Exception accountInfoExp)
+            catch
             {
                 throw;
             }
@@ -439,7 +439,7 @@ namespace CalvaZo
                 calvaZoAccountInfoRequest.AccountIdentifier = participantIdentity != null ? participantIdentity.accountIdentifier : string.Empty;
                 calvaZoAccountInfoRequest.ProgramId = appData.GetAttributeValueByCd("ClientIdentifier") != null ? appData.GetAttributeValueByCd("ClientIdentifier") : string.Empty;
             }
-            catch (Exception accountInfoReqEx)
+            catch
             {
                 throw;
             }
@@ -682,7 +682,7 @@ namespace CalvaZo
                 calvaZoDemographicsRequest.AccountIdentifier = participantIdentity != null ? participantIdentity.accountIdentifier : string.Empty;
                 calvaZoDemographicsRequest.ProgramId = appData.GetAttributeValueByCd("ClientIdentifier") != null ? appData.GetAttributeValueByCd("ClientIdentifier") : string.Empty;
             }
-            catch (Exception getDemographicReqEx)
+            catch
             {
                 throw;
             }
@@ -1166,7 +1166,7 @@ namespace CalvaZo
                     }
                 }
             }
-            catch (Exception redeemPointReqEx)
+            catch
             {
                 throw;
             }
@@ -1393,7 +1393,7 @@ namespace CalvaZo
                     }
                 }
             }
-            catch (Exception returnPointReqEx)
+            catch
             {
                 throw;
             }
@@ -1717,7 +1717,7 @@ namespace CalvaZo
                         break;
                 }
             }
-            catch (Exception ex)
+            catch
             {
                 throw;
             }
